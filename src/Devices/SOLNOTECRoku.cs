@@ -202,7 +202,7 @@ namespace SOLNOTEC.Devices
 
                 // Only the exact text "true" counts; a missing or differently cased value means
                 // not a TV.
-                IsTV = get( doc, "isTv" ) == "true";
+                IsTV = get( doc, new[] { "isTv", "is-tv" } ) == "true";
 
                 PowerMode = get( doc, "power-mode" );
 
@@ -439,8 +439,8 @@ namespace SOLNOTEC.Devices
                 return;
             }
 
-            // Only "powerOn" skips the key; any other mode, including an empty one, sends power.
-            if( PowerMode == "powerOn" )
+            // Only "PowerOn" skips the key; any other mode, including an empty one, sends power.
+            if( PowerMode == "PowerOn" )
             {
                 return;
             }

@@ -204,7 +204,7 @@ namespace SOLNOTEC.License
         /// </summary>
         public void Log(string message)
         {
-            Logger.Log(message);
+            if (IsOn) Logger.Log(message);
         }
 
         /// <summary>
