@@ -198,7 +198,7 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
 
                 // Started on the thread pool so the configuration apply returns without waiting on
                 // the network.
-                ThreadPool.QueueUserWorkItem(delegate { roku.start(deviceIP, devicePORT); });
+                ThreadPool.QueueUserWorkItem(delegate { roku.Link(deviceIP, devicePORT); });
             }
             catch (Exception e)
             {
@@ -370,7 +370,7 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
             var thisApp = takenApps[value];
 
             // Launched on the thread pool so the button handler returns at once.
-            ThreadPool.QueueUserWorkItem(delegate { roku.appLaunch(thisApp); });
+            ThreadPool.QueueUserWorkItem(delegate { roku.launch(thisApp); });
         }
 
         #region Apply Configuration
@@ -454,7 +454,7 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
         /// <param name="item"></param>
         private static string[] textSelector(SOLNOTECRokuApp item)
         {
-            return new[] { item.Name + Constants.SDK_AP, item.ID + Constants.SDK_AP };
+            return new[] { item.Name + Constants.SDK_AP, item.Id + Constants.SDK_AP };
         }
 
         /// <summary>
@@ -462,7 +462,7 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
         /// <param name="item"></param>
         private static string valueSelector(SOLNOTECRokuApp item)
         {
-            return item.ID + Constants.SDK_AP;
+            return item.Id + Constants.SDK_AP;
         }
 
         /// <summary>
