@@ -24,13 +24,13 @@ public class SdkTests
     /// <summary>
     /// Makes the driver as Crestron Home does: through the entry point its assembly names.
     /// </summary>
-    private static ExtensionDriver load(DriverControllerCreationArgs args = null)
+    internal static ExtensionDriver load(DriverControllerCreationArgs args = null)
     {
         var type = typeof(Extension).Assembly.GetCustomAttribute<DriverEntryPointAttribute>().Type;
         return ((DriverControllerFactory) Activator.CreateInstance(type)).CreateDriverControllerInstance(args ?? new DriverControllerCreationArgs());
     }
 
-    private static ConfigurationItemErrors apply(ExtensionDriver d, A action, string step, params (string id, DriverEntityValue value)[] values)
+    internal static ConfigurationItemErrors apply(ExtensionDriver d, A action, string step, params (string id, DriverEntityValue value)[] values)
     {
         return d.ConfigurationController.ApplyConfigurationItemValues(action, step, values.ToDictionary(v => v.id, v => (DriverEntityValue?) v.value));
     }
@@ -159,6 +159,32 @@ public class SdkTests
             Assert.Empty(d.Events);
             linking[0].Dispose();
             linking[1].Dispose();
+        }
+    }
+
+    [Fact]
+    public void The_hosts_debug_switch_turns_the_drivers_logging_on()
+    {
+        var output = Console.Out;
+        foreach (var on in new[] { false, true })
+        {
+            var log = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(log));
+            try
+            {
+                var args = new DriverControllerCreationArgs();
+                args.Logger.DebugEnabled = on;
+                using (var d = load(args))
+                {
+                    apply(d, A.Validate, "deviceSettings");
+                }
+            }
+            finally
+            {
+                Console.SetOut(output);
+            }
+
+            Assert.Equal(on, log.ToString().Contains("applyConfiguration: action=Validate"));
         }
     }
 

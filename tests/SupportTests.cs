@@ -130,24 +130,16 @@ public class SupportTests
     }
 
     [Fact]
-    public void Debug_switch_is_on_from_the_hook_or_from_the_start()
+    public void Debug_switch_stays_on_from_the_start()
     {
-        using (var hooked = new SOLNOTECDebugSwitch(typeof(SOLNOTECRoku).Assembly, "test", false))
-        using (var atStart = new SOLNOTECDebugSwitch(typeof(SOLNOTECRoku).Assembly, "test", true))
+        using (var s = new SOLNOTECDebugSwitch(typeof(SOLNOTECRoku).Assembly, "test", true))
         {
-            var changes = new List<bool>();
-            hooked.onChanged = changes.Add;
-            hooked.alsoOn = () => true;
-            Assert.False(hooked.IsOn);
-            hooked.Start();
-            Assert.True(hooked.IsOn);
-            Assert.Equal(new[] { true }, changes);
-
             var logged = new List<string>();
-            atStart.Logger.displayMessage = logged.Add;
-            atStart.Start();
-            atStart.Log("logged");
-            Assert.True(atStart.IsOn);
+            s.Logger.displayMessage = logged.Add;
+            s.alsoOn = () => false;
+            s.Start();
+            s.Log("logged");
+            Assert.True(s.IsOn);
             Assert.Equal(new[] { "logged" }, logged);
         }
     }
