@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -15,7 +14,6 @@ using SOLNOTEC.SDK.Device;
 using SOLNOTEC.SDK.Extension;
 using SOLNOTEC.SDK.Host;
 using SOLNOTEC.SDK.Roku.AppLauncher;
-using SOLNOTEC.Support;
 using Xunit;
 using A = Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction;
 

@@ -40,8 +40,6 @@ namespace SOLNOTEC.SDK.Extension
 
         public CPLLCSDKExtensionBase(DriverControllerCreationArgs args, DriverImplementationResources resources, string kind)
         {
-            onConsole?.Invoke($"{nameof(CPLLCSDKExtensionBase)}({kind})");
-
             Resources = resources;
             network = new network(this, args);
         }
