@@ -220,7 +220,7 @@ namespace SOLNOTEC.Devices
 
                 roku.Manufacturer = "Roku";
                 roku.Model = get( doc, new[] { "modelName", "friendly-model-name" } );
-                roku.SerialNumber = get( doc, "serialNumber" );
+                roku.SerialNumber = id;
                 roku.FirmwareVersion = get( doc, "software-build" );
 
                 roku.onConsole = onConsole;

@@ -340,6 +340,11 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
 
                 lastErrorMessage = errorMessage;
             }
+            else
+            {
+                lastErrorCalled = true;
+                lastErrorMessage = errorMessage;
+            }
 
             onErrorLog(SOLNOTECInfo.driverModuleName + ": " + errorMessage);
         }
