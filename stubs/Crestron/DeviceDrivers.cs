@@ -180,30 +180,19 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         public delegate ConfigurationItemErrors ApplyConfigurationItemValuesFunc(ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values);
 
         private readonly ApplyConfigurationItemValuesFunc apply;
-        private readonly ApplyConfigurationItemValuesFunc validate;
-        private readonly Action<string> stepEntered;
 
-        /// <param name="args"></param>
-        /// <param name="apply">Every apply, or every one but Validate when validate is given.</param>
-        /// <param name="validate">Validate, when given.</param>
-        /// <param name="stepEntered">Told of the step before each apply, when given.</param>
+        /// <param name="args">Not used here.</param>
+        /// <param name="apply">Every apply.</param>
+        /// <param name="validate">Not used: this driver passes null.</param>
+        /// <param name="stepEntered">Not used: this driver passes null.</param>
         public DelegateDataDrivenConfigurationController(DriverControllerCreationArgs args, ApplyConfigurationItemValuesFunc apply, ApplyConfigurationItemValuesFunc validate, Action<string> stepEntered)
         {
-            Args = args;
             this.apply = apply;
-            this.validate = validate;
-            this.stepEntered = stepEntered;
         }
-
-        public DriverControllerCreationArgs Args { get; }
 
         public override ConfigurationItemErrors ApplyConfigurationItemValues(ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
-            stepEntered?.Invoke(stepId);
-
-            var f = action == ApplyConfigurationAction.Validate && validate != null ? validate : apply;
-
-            return f(action, stepId, values);
+            return apply(action, stepId, values);
         }
     }
 
