@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Crestron.DeviceDrivers.Generic.Events;
 using Crestron.DeviceDrivers.Generic.Triggers;
+using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Extension;
 
@@ -69,7 +70,7 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>
         /// Hands func to the owner, which applies the page through it.
         /// </summary>
-        public void establishAttributes(Crestron.DeviceDrivers.SDK.EntityModel.DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
+        public void establishAttributes(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
         {
             onConsole?.Invoke($"{nameof(CPLLCSDKDeviceButtonList)}.{nameof(establishAttributes)}()");
 
