@@ -61,11 +61,11 @@ namespace SOLNOTEC.SDK.Device
         // Methods                                                           //
         ///////////////////////////////////////////////////////////////////////
 
-        protected SOLNOTECListButtonsDevice ays() => device;
+        protected SOLNOTECListButtonsDevice getDevice() => device;
 
-        protected ICPLLCOwner ecm() => owner;
+        protected ICPLLCOwner getOwner() => owner;
 
-        protected CPLLCSDKDeviceSettings ecn() => owner.Settings;
+        protected CPLLCSDKDeviceSettings getSettings() => owner.Settings;
 
         /// <summary>
         /// Hands func to the owner, which applies the page through it.
@@ -93,9 +93,9 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke(string.Format(ITEM_LIST, ays().Name, item, number));
+            onConsole?.Invoke(string.Format(ITEM_LIST, getDevice().Name, item, number));
 
-            return new CPLLCSDKExtensionUIButtonList(ecm(), ecn().coverType, 0, item, number);
+            return new CPLLCSDKExtensionUIButtonList(getOwner(), getSettings().coverType, 0, item, number);
         }
 
         /// <summary>

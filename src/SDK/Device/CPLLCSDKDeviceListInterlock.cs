@@ -10,8 +10,8 @@ namespace SOLNOTEC.SDK.Device
 
         protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke(string.Format(ITEM_LIST, ays().Name, item, number));
-            return new CPLLCSDKExtensionUIListInterlock(ecm(), ecn().coverType, 100, item, number);
+            onConsole?.Invoke(string.Format(ITEM_LIST, getDevice().Name, item, number));
+            return new CPLLCSDKExtensionUIListInterlock(getOwner(), getSettings().coverType, 100, item, number);
         }
 
         /// <summary>
@@ -24,7 +24,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public void setMode(string mode)
         {
-            onConsole?.Invoke(DEVICE + ays().Name + SET_MODE + mode);
+            onConsole?.Invoke(DEVICE + getDevice().Name + SET_MODE + mode);
             (_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
         }
     }
