@@ -163,7 +163,7 @@ namespace SOLNOTEC.Devices
                 }
 
                 string deviceXml;
-                string query = null;
+                string appsXml = null;
 
                 // Tracks which query failed, for the error report; it advances only once
                 // device-info has succeeded.
@@ -178,13 +178,13 @@ namespace SOLNOTEC.Devices
                     {
                         which = "/query/apps";
 
-                        query = get( client, "/query/apps", 2 );
+                        appsXml = get( client, "/query/apps", 2 );
                     }
-                    if( deviceXml == null || query == null )
+                    if( deviceXml == null || appsXml == null )
                     {
                         // The report is built while the client state is still current under the
                         // lock, but raised outside it so handlers do not run holding sync.
-                        err = no( client, which );
+                        err = failure( client, which );
                     }
                 }
 
@@ -198,7 +198,7 @@ namespace SOLNOTEC.Devices
                 var doc = xml( deviceXml );
 
                 // First non-empty name in this order wins; "Roku" is used when all are empty.
-                string f = get( doc, new[] { "friendlyName", "friendly-device-name", "device-name", "modelName" } );
+                string name = get( doc, new[] { "friendlyName", "friendly-device-name", "device-name", "modelName" } );
 
                 // Only the exact text "true" counts; a missing or differently cased value means
                 // not a TV.
@@ -206,7 +206,7 @@ namespace SOLNOTEC.Devices
 
                 PowerMode = get( doc, "power-mode" );
 
-                var roku = new SOLNOTECRokuApps( this );
+                var list = new SOLNOTECRokuApps( this );
 
                 // Base class members.
 
@@ -214,27 +214,27 @@ namespace SOLNOTEC.Devices
 
                 // Without a serial number the ID falls back to the host, e.g. "Roku_" plus the
                 // address given to Link.
-                roku.ID = "Roku_" + ( id == String.Empty ? hostAddress : id ); // Might be empty, e.g. in simulation.
-                roku.Name = f == String.Empty ? "Roku" : f; // Might be empty, e.g. in simulation.
-                roku.Address = hostAddress;
+                list.ID = "Roku_" + ( id == String.Empty ? hostAddress : id ); // Might be empty, e.g. in simulation.
+                list.Name = name == String.Empty ? "Roku" : name; // Might be empty, e.g. in simulation.
+                list.Address = hostAddress;
 
-                roku.Manufacturer = "Roku";
-                roku.Model = get( doc, new[] { "modelName", "friendly-model-name" } );
-                roku.SerialNumber = id;
-                roku.FirmwareVersion = get( doc, "software-build" );
+                list.Manufacturer = "Roku";
+                list.Model = get( doc, new[] { "modelName", "friendly-model-name" } );
+                list.SerialNumber = id;
+                list.FirmwareVersion = get( doc, "software-build" );
 
-                roku.onConsole = onConsole;
-                roku.onException = onException;
+                list.onConsole = onConsole;
+                list.onException = onException;
 
                 // Applications.
-                roku.UpdateApps( parseApps( query ) );
+                list.UpdateApps( parseApps( appsXml ) );
 
                 // Assigned before polling starts: poll compares its snapshot against Apps to drop
                 // results that belong to a replaced list.
-                Apps = roku;
-                onConsole?.Invoke( $"{nameof( SOLNOTECRoku )}.{nameof( Link )}( \"{roku.Name}\", \"{roku.Model}\", isTV: \"{IsTV}\", PowerMode: \"{PowerMode}\", Apps.Count: \"{roku.Apps.Count}\" )" );
+                Apps = list;
+                onConsole?.Invoke( $"{nameof( SOLNOTECRoku )}.{nameof( Link )}( \"{list.Name}\", \"{list.Model}\", isTV: \"{IsTV}\", PowerMode: \"{PowerMode}\", Apps.Count: \"{list.Apps.Count}\" )" );
 
-                onAdd?.Invoke(roku);
+                onAdd?.Invoke(list);
 
                 polling = new SOLNOTECPolling();
                 polling.onConsole = onConsole;
@@ -295,9 +295,9 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Return an Action that reports a failed communication attempt.
         /// </summary>
-        private Action no(SOLNOTECHttp client, string command)
+        private Action failure(SOLNOTECHttp client, string command)
         {
-            onConsole?.Invoke($"{nameof( SOLNOTECRoku )}.{nameof( no )}: {command}");
+            onConsole?.Invoke($"{nameof( SOLNOTECRoku )}.{nameof( failure )}: {command}");
 
             if (!client.Answered)
             {
@@ -311,9 +311,9 @@ namespace SOLNOTEC.Devices
 
             int status = client.Status;
             // Status 403 is reported as the device's connection limit.
-            string reason2 = (status == 403) ? " maximum connections" : string.Empty;
+            string limit = (status == 403) ? " maximum connections" : string.Empty;
 
-            return () => { onError?.Invoke($"{nameof(SOLNOTECRoku)}: status {status}{reason2}"); };
+            return () => { onError?.Invoke($"{nameof(SOLNOTECRoku)}: status {status}{limit}"); };
         }
 
         /// <summary>
@@ -589,7 +589,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Read an XML document from text.
         /// </summary>
-        private XmlDocument xml( string t )
+        private XmlDocument xml( string text )
         {
             onConsole?.Invoke($"{nameof( SOLNOTECRoku )}.{nameof( xml )}(...)");
 
@@ -597,7 +597,7 @@ namespace SOLNOTEC.Devices
             var doc = new XmlDocument { XmlResolver = null };
             // The text must not be null. Trimming removes leading whitespace, which LoadXml
             // rejects before an XML declaration.
-            doc.LoadXml(t.Trim());
+            doc.LoadXml(text.Trim());
 
             return doc;
         }
@@ -625,11 +625,11 @@ namespace SOLNOTEC.Devices
             // name.
             foreach( var name in names )
             {
-                var f = get( doc, name );
+                var value = get( doc, name );
 
-                if( f != String.Empty )
+                if( value != String.Empty )
                 {
-                    return f;
+                    return value;
                 }
             }
 
