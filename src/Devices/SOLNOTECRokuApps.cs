@@ -121,18 +121,18 @@ namespace SOLNOTEC.Devices
         /// Return true if the app list actually changed.
         /// Increment the change count when it does.
         /// </summary>
-        internal bool UpdateApps(List<SOLNOTECRokuApp> b)
+        internal bool UpdateApps(List<SOLNOTECRokuApp> newApps)
         {
-            onConsole?.Invoke($"{nameof(SOLNOTECRokuApps)}.{nameof(UpdateApps)}(count: {b.Count})");
+            onConsole?.Invoke($"{nameof(SOLNOTECRokuApps)}.{nameof(UpdateApps)}(count: {newApps.Count})");
 
             // Compares only names, in order: an Id, type or version change is not a change, but a
             // reorder is. For example, [A, B] against [B, A] counts as changed.
-            if(b.Count == Apps.Count && b.Select(i => i.Name).SequenceEqual(Apps.Select(i => i.Name)))
+            if(newApps.Count == Apps.Count && newApps.Select(i => i.Name).SequenceEqual(Apps.Select(i => i.Name)))
             {
                 return false;
             }
 
-            Apps = b;
+            Apps = newApps;
             Changes++;
             return true;
         }
