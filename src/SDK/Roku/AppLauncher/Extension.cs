@@ -41,7 +41,7 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
                 roAppsActionList = new List<SOLNOTECRokuApp>();
 
                 roku = new SOLNOTECRoku();
-                roku.onException = new Action<string, Exception>(onException);
+                roku.onException = onException;
                 roku.onInvalidIP = invalidIPAddress;
                 roku.onError = logError;
                 roku.onUpdate = deviceUpdated;
@@ -53,7 +53,7 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
                 // holds.
                 applications = new CPLLCSDKDeviceButtonList(this, (SOLNOTECListButtonsDevice) Device, "App Launcher", MAXIMUM_BUTTONS);
                 applications.onConsole = toConsole;
-                applications.onException = new Action<string, Exception>(onException);
+                applications.onException = onException;
 
                 applications.fromDevice = true;
                 applications.hasKeys = true;
@@ -76,7 +76,7 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
         {
             if (onConsole != null)
             {
-                onConsole(String.Format("Dispose()"));
+                onConsole("Dispose()");
             }
 
             // Set first so updates arriving on other threads during disposal stop touching the
@@ -133,7 +133,7 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
                 useSaveState = false,
                 isTcp = true,
                 defHost = string.Empty,
-                defPort = 8060, // static port
+                defPort = SOLNOTECRoku.cPort, // static port
                 hasLogin = false,
                 coverType = "TILE_ONLY_COVER",
                 uiTitle = "MELVOMEX Control",
@@ -174,10 +174,10 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
             {
                 // A missing or blank address becomes empty, which stops the start below.
                 deviceIP = network.getString("deviceIPAddress")?.Trim() ?? string.Empty;
-                var devicePORT = (int) network.getLong("devicePort");
+                var devicePort = (int) network.getLong("devicePort");
 
                 // An address A with port 8060 gives "A:8060"; this pair identifies the session.
-                var concatHostPort = string.Format("{0}:{1}", deviceIP, devicePORT);
+                var hostPort = string.Format("{0}:{1}", deviceIP, devicePort);
 
                 if (deviceIP == string.Empty || unlinkedAlready)
                 {
@@ -186,19 +186,19 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
 
                 // Compared and stored under the lock so concurrent applies with the same address
                 // start one session; a new one starts only when host or port change.
-                lock (onConsoleLock)
+                lock (hostPortLock)
                 {
-                    if (concatHostPort == deviceHostPort)
+                    if (hostPort == deviceHostPort)
                     {
                         return;
                     }
 
-                    deviceHostPort = concatHostPort;
+                    deviceHostPort = hostPort;
                 }
 
                 // Started on the thread pool so the configuration apply returns without waiting on
                 // the network.
-                ThreadPool.QueueUserWorkItem(delegate { roku.Link(deviceIP, devicePORT); });
+                ThreadPool.QueueUserWorkItem(delegate { roku.Link(deviceIP, devicePort); });
             }
             catch (Exception e)
             {
@@ -209,17 +209,15 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
         /// <summary>
         ///     Refreshes the app list unless the driver is unlinked.
         /// </summary>
-        private void logError()
+        private void refreshList()
         {
             if (onConsole != null)
             {
-                onConsole(String.Format("logError()"));
+                onConsole("refreshList()");
             }
 
             try
             {
-                // Despite its name this refreshes the app list; it is wired to both errors and
-                // device updates.
                 if (unlinkedAlready)
                 {
                     return;
@@ -229,7 +227,7 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
             }
             catch (Exception e)
             {
-                onException("logError", e);
+                onException("refreshList", e);
             }
         }
 
@@ -239,7 +237,7 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
 
         private volatile bool unlinkedAlready;
 
-        private readonly object onConsoleLock = new object();
+        private readonly object hostPortLock = new object();
 
         private string deviceHostPort;
 
@@ -264,14 +262,14 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
 
 
             // Nothing happens until roku has produced an Apps result.
-            var isRoApps = roku?.Apps;
+            var rokuApps = roku?.Apps;
 
-            if (isRoApps == null)
+            if (rokuApps == null)
             {
                 return;
             }
 
-            Device.isAvailable = isRoApps.isAvailable;
+            Device.isAvailable = rokuApps.isAvailable;
 
             var hasUpdated = false;
 
@@ -279,10 +277,10 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
             {
                 // roAppsChanges starts at -1, so the first result rebuilds unless its counter is
                 // also -1; later only a moved counter or force rebuilds.
-                if (force || isRoApps.Changes != roAppsChanges)
+                if (force || rokuApps.Changes != roAppsChanges)
                 {
                     // Apps past the first 50 are dropped.
-                    var takenApps = isRoApps.Apps.Take(MAXIMUM_BUTTONS).ToList();
+                    var takenApps = rokuApps.Apps.Take(MAXIMUM_BUTTONS).ToList();
 
                     // Text and value come from the same taken list, so button i launches
                     // roAppsActionList[i].
@@ -293,7 +291,7 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
                     // appLaunch reads it without actionsLock.
                     roAppsActionList = takenApps;
 
-                    roAppsChanges = isRoApps.Changes;
+                    roAppsChanges = rokuApps.Changes;
 
                     hasUpdated = true;
 
@@ -367,7 +365,7 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
             List<SOLNOTECRokuApp> takenApps = roAppsActionList;
 
             // value is a button index; with 3 apps, 0 to 2 launch and anything else is ignored.
-            if (value < 0 || value >= takenApps.Count())
+            if (value < 0 || value >= takenApps.Count)
             {
                 return;
             }
@@ -481,7 +479,7 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
         {
             if (onConsole != null)
             {
-                onConsole(String.Format("onInitialize()"));
+                onConsole("onInitialize()");
             }
 
             applications.updateUIInitialize();
@@ -493,7 +491,7 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
         {
             if (onConsole != null)
             {
-                onConsole(String.Format("onUpdate()"));
+                onConsole("onUpdate()");
             }
 
             applications.updateUI();
@@ -523,7 +521,7 @@ namespace SOLNOTEC.SDK.Roku.AppLauncher
         /// <param name="device"></param>
         private void deviceUpdated(SOLNOTECBaseDevice device)
         {
-            logError();
+            refreshList();
         }
     }
 }
