@@ -253,7 +253,7 @@ namespace SOLNOTEC.SDK.Host
 
                 // Captured now; if unlink advances the sequence before the timeout fires,
                 // linkAttempt sees the mismatch and does nothing.
-                var n = linkSequence;
+                var sequence = linkSequence;
 
                 // One poller is reused across calls, and a new one is made only on the first call
                 // or after unlink has cleared it.
@@ -269,7 +269,7 @@ namespace SOLNOTEC.SDK.Host
 
                 // Replaced on every call, so the timeout always runs the latest link action with
                 // the latest sequence.
-                linkedPolling.onTimedout = () => linkAttempt(link, n);
+                linkedPolling.onTimedout = () => linkAttempt(link, sequence);
 
                 if (created)
                 {
@@ -284,18 +284,18 @@ namespace SOLNOTEC.SDK.Host
         ///     Runs one linked attempt unless linking has stopped or a newer attempt has begun.
         /// </summary>
         /// <param name="link"></param>
-        /// <param name="n"></param>
-        private void linkAttempt(Action link, int n)
+        /// <param name="sequence"></param>
+        private void linkAttempt(Action link, int sequence)
         {
             if (onConsole != null)
             {
-                onConsole(String.Format("linkAgain: onTimedout{0}", n));
+                onConsole(String.Format("linkAgain: onTimedout{0}", sequence));
             }
 
             lock (linkedLock)
             {
                 // An attempt scheduled before the last unlink, or after stopping, is skipped.
-                if (linkedStopped || n != linkSequence)
+                if (linkedStopped || sequence != linkSequence)
                 {
                     return;
                 }
@@ -304,7 +304,7 @@ namespace SOLNOTEC.SDK.Host
                 // thread tell they run inside the current attempt.
                 linkedThread = Thread.CurrentThread;
 
-                linkedCompleted = n;
+                linkedCompleted = sequence;
             }
 
             // link runs outside the lock so a slow link does not hold up unlink or linkAgain on
@@ -595,11 +595,7 @@ namespace SOLNOTEC.SDK.Host
         /// </returns>
         public static bool nativePools(DriverControllerCreationArgs args)
         {
-            bool r;
-
-            r = false;
-
-            return r;
+            return false;
         }
 
         /// <summary>
@@ -721,9 +717,7 @@ namespace SOLNOTEC.SDK.Host
         /// <returns></returns>
         private bool externalDebuggingOn()
         {
-            var r = Resources?.InitLogger?.DebugEnabled;
-
-            return r.GetValueOrDefault();
+            return Resources?.InitLogger?.DebugEnabled ?? false;
         }
 
         /// <summary>
