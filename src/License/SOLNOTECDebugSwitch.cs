@@ -137,19 +137,19 @@ namespace SOLNOTEC.License
             // An unreadable version falls back to the same placeholder as before Start.
             if (driverVersion == string.Empty) driverVersion = "9.9.9";
             onConsole?.Invoke($"{nameof(SOLNOTECDebugSwitch)}.{nameof(Start)}: " + name);
-            if (atStart) Crestron.SimplSharp.CrestronConsole.PrintLine(module + ": version \"" + driverVersion + "\"");
+            if (atStart) CrestronConsole.PrintLine(module + ": version \"" + driverVersion + "\"");
 
             // One flag file per assembly name and one shared by all modules; either turns logging
             // on.
             assemblyFlag = new SOLNOTECFileFlag(SOLNOTECLogger.cDirectory, name);
             moduleFlag = new SOLNOTECFileFlag(SOLNOTECLogger.cDirectory, SOLNOTECLogger.cModuleFlag);
-            var d = new SOLNOTECFileFlag[] { assemblyFlag, moduleFlag };
+            var flags = new SOLNOTECFileFlag[] { assemblyFlag, moduleFlag };
 
-            foreach (var f in d)
+            foreach (var flag in flags)
             {
-                f.onException = fileFlagException;
-                f.onChanged = flagChanged;
-                f.Start();
+                flag.onException = fileFlagException;
+                flag.onChanged = flagChanged;
+                flag.Start();
             }
 
             // Without a hook there is no polling thread; only the flag files can change the state.
@@ -216,14 +216,14 @@ namespace SOLNOTEC.License
 
             if (disposed) return;
 
-            bool b;
+            bool on;
             lock (sync)
             {
                 // Recomputed from every source on each call, so the order in which changes arrive
                 // does not matter.
-                b = atStart || hookOn || (assemblyFlag?.isSet ?? false) || (moduleFlag?.isSet ?? false);
+                on = atStart || hookOn || (assemblyFlag?.isSet ?? false) || (moduleFlag?.isSet ?? false);
 
-                if (b == IsOn)
+                if (on == IsOn)
                 {
                     return;
                 }
@@ -231,15 +231,15 @@ namespace SOLNOTEC.License
                 const string cOn = "on";
                 const string cOff = "off";
 
-                Crestron.SimplSharp.CrestronConsole.PrintLine($"{module}: version \"{driverVersion}\": turning logging {(b ? cOn : cOff)}");
+                CrestronConsole.PrintLine($"{module}: version \"{driverVersion}\": turning logging {(on ? cOn : cOff)}");
 
-                IsOn = b;
+                IsOn = on;
                 // Turning off only clears IsOn; the logger keeps running until Dispose.
-                if (b) startLogger();
+                if (on) startLogger();
             }
 
             // Raised outside the lock so handlers can query the switch without blocking.
-            onChanged?.Invoke(b);
+            onChanged?.Invoke(on);
         }
 
         private void startLogger()
@@ -252,9 +252,9 @@ namespace SOLNOTEC.License
             }
         }
 
-        private void fileFlagException(string a, Exception err)
+        private void fileFlagException(string where, Exception err)
         {
-            onException?.Invoke(a, err);
+            onException?.Invoke(where, err);
         }
 
         private void flagChanged(bool _)
@@ -262,14 +262,14 @@ namespace SOLNOTEC.License
             evaluate();
         }
 
-        private void pollingException(string a, Exception err)
+        private void pollingException(string where, Exception err)
         {
-            onException?.Invoke(a, err);
+            onException?.Invoke(where, err);
         }
 
-        private void display(string b)
+        private void display(string message)
         {
-            Crestron.SimplSharp.CrestronConsole.PrintLine(module + ": version \"" + b);
+            CrestronConsole.PrintLine(module + ": version \"" + message);
         }
     }
 }
