@@ -94,11 +94,10 @@ namespace SOLNOTEC.License
 
             try
             {
-                var cmd = $"version";
                 var response = string.Empty;
                 // The command's return value is only logged; the parse result alone decides
                 // success.
-                var success = CrestronConsole.SendControlSystemCommand(cmd, ref response);
+                var success = CrestronConsole.SendControlSystemCommand("version", ref response);
                 var match = parse(response);
                 onConsole?.Invoke($"{nameof( SOLNOTECHomeVersion )}.{nameof( refresh )}(): {nameof( success )}: {success}, {nameof( match.Success )}: {match.Success}.");
                 if (!match.Success)
@@ -117,23 +116,23 @@ namespace SOLNOTEC.License
             }
         }
 
-        private static Match parse( string b )
+        private static Match parse( string text )
         {
             onConsole?.Invoke($"{nameof(SOLNOTECHomeVersion)}.{nameof(parse)}(...)");
 
-            var ret = Match.Empty;
+            var match = Match.Empty;
             // "Firmware" is tried before "Version"; the first keyword that matches wins.
-            foreach (var t in new[] { "Firmware", "Version" })
+            foreach (var keyword in new[] { "Firmware", "Version" })
             {
                 // Any non-digit text may sit between the keyword and the number; each part must be
                 // 0 or have no leading zero.
-                ret = Regex.Match(b ?? string.Empty, Regex.Escape(t) + "[^0-9]*((0|[1-9][0-9]*)\\.(0|[1-9][0-9]*)\\.(0|[1-9][0-9]*))");
-                if (ret.Success)
+                match = Regex.Match(text ?? string.Empty, Regex.Escape(keyword) + "[^0-9]*((0|[1-9][0-9]*)\\.(0|[1-9][0-9]*)\\.(0|[1-9][0-9]*))");
+                if (match.Success)
                 {
                     break;
                 }
             }
-            return ret;
+            return match;
         }
     }
 }
