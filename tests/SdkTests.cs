@@ -22,13 +22,13 @@ public class SdkTests
     /// <summary>
     /// Makes the driver as Crestron Home does: through the entry point its assembly names.
     /// </summary>
-    internal static ExtensionDriver load(DriverControllerCreationArgs args = null)
+    private static ExtensionDriver load(DriverControllerCreationArgs args = null)
     {
         var type = typeof(Extension).Assembly.GetCustomAttribute<DriverEntryPointAttribute>().Type;
         return ((DriverControllerFactory) Activator.CreateInstance(type)).CreateDriverControllerInstance(args ?? new DriverControllerCreationArgs());
     }
 
-    internal static ConfigurationItemErrors apply(ExtensionDriver d, A action, string step, params (string id, DriverEntityValue value)[] values)
+    private static ConfigurationItemErrors apply(ExtensionDriver d, A action, string step, params (string id, DriverEntityValue value)[] values)
     {
         return d.ConfigurationController.ApplyConfigurationItemValues(action, step, values.ToDictionary(v => v.id, v => (DriverEntityValue?) v.value));
     }
